@@ -1,0 +1,21 @@
+using System.ServiceProcess;
+using System.Xml.Schema;
+using System.Xml.XPath;
+using System.Net.Sockets;
+
+namespace AirCatchService
+{
+    static class Program
+    {
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[] 
+			{ 
+					new ServiceMain() 
+			};
+            // Blocks until the service control manager has stopped the listed service.
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}
