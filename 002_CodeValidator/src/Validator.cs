@@ -572,7 +572,7 @@ namespace CodeValidator
                 object keyTime = Registry.GetValue(regRoot, keyName, null);
                 if (keyTime == null)
                 {
-                    Registry.SetValue(regRoot, keyName, 0, RegistryValueKind.String);
+                    Registry.SetValue(regRoot, keyName, "0", RegistryValueKind.String);
                     keyTime = Registry.GetValue(regRoot, keyName, null);
                 }
                 baseTime = long.Parse(keyTime.ToString());
@@ -580,7 +580,7 @@ namespace CodeValidator
                 {
                     baseTime = DateTime.Now.Ticks;
                     li_retVal = baseTime + 37651; // Add shift to allow for recognition of blank value.
-                    Registry.SetValue(regRoot, keyName, li_retVal, RegistryValueKind.String);
+                    Registry.SetValue(regRoot, keyName, li_retVal.ToString(), RegistryValueKind.String);
                     DateTime notUsed = DateTime.Now;
                     return notUsed.AddDays(limit);
                 }
@@ -607,7 +607,7 @@ namespace CodeValidator
                 object keyTime = Registry.GetValue(regRoot, keyName, null);
                 if (keyTime == null)
                 {
-                    Registry.SetValue(regRoot, keyName, 0, RegistryValueKind.String);
+                    Registry.SetValue(regRoot, keyName, "0", RegistryValueKind.String);
                     keyTime = Registry.GetValue(regRoot, keyName, null);
                 }
                 baseTime = long.Parse(keyTime.ToString());
@@ -616,7 +616,7 @@ namespace CodeValidator
                     // No Value:
                     baseTime = DateTime.Now.Ticks;
                     li_retVal = baseTime + 37651; // Add shift to allow for recognition of blank value.
-                    Registry.SetValue(regRoot, keyName, li_retVal, RegistryValueKind.String);
+                    Registry.SetValue(regRoot, keyName, li_retVal.ToString(), RegistryValueKind.String);
                     return limit;
                 }
                 baseTime = baseTime - 37651; // Remove shift if used.
