@@ -325,7 +325,7 @@ namespace AirCatch
                             {
                                 parentdir = parentdir.Copy();
                                 parentdir.Name = e.FullPath;
-                                parentdir.Level = 2;
+                                parentdir.Level = pathlevel + 1;
                                 Dirs.Add(parentdir);
                                 CreateVCard(e.FullPath.Split(Path.DirectorySeparatorChar).Last());
                             }
