@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace Tests
@@ -30,6 +31,53 @@ namespace Tests
             for (int i = 0; i < 100 && !condition(); i++)
                 Thread.Sleep(100);
             return condition();
+        }
+
+        public static bool Listening(int port)
+        {
+            return Eventually(() =>
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
+        }
+
+        // The status and body of an HTTP request to this machine.
+        public static Tuple<int, string> Http(int port, string method, string path, string auth = null, string body = null, string depth = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + path);
+            request.Method = method;
+            if (auth != null)
+                request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth));
+            if (depth != null)
+                request.Headers["Depth"] = depth;
+            if (body != null)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(body);
+                request.ContentType = "application/xml";
+                request.ContentLength = data.Length;
+                using (var stream = request.GetRequestStream())
+                    stream.Write(data, 0, data.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                response = (HttpWebResponse)ex.Response;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(28591)))
+                return Tuple.Create((int)response.StatusCode, reader.ReadToEnd());
         }
     }
 }

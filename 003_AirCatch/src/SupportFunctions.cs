@@ -12,6 +12,7 @@ namespace AirCatch
         private static readonly object LogLock = new object();
         private const string TrialRegistryKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\AirCatch";
         private const int TrialDays = 30;
+        internal const string CardDAVFolderName = "CardDAV";
 
         public string BaseDirectory;
         public int MailPort = 25;
@@ -30,7 +31,7 @@ namespace AirCatch
         public List<Folder> UserFolders = new List<Folder>();
 
         public string IncomingMailFolder => Path.Combine(DataFolder, "IncomingMail");
-        public string CardDAVFolder => Path.Combine(DataFolder, "CardDAV");
+        public string CardDAVFolder => Path.Combine(DataFolder, CardDAVFolderName);
 
         public SupportFunctions(string BaseDirectory)
         {
