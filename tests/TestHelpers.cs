@@ -25,28 +25,30 @@ namespace Tests
             return port;
         }
 
-        // Waits up to ten seconds for what a file watcher or timer brings about.
-        public static bool Eventually(Func<bool> condition)
+        // Waits up to the given seconds for what a file watcher or timer brings about.
+        public static bool Eventually(Func<bool> condition, int seconds = 10)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
                 Thread.Sleep(100);
             return condition();
         }
 
+        public static bool Connects(int port)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public static bool Listening(int port)
         {
-            return Eventually(() =>
-            {
-                try
-                {
-                    new TcpClient("127.0.0.1", port).Close();
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            });
+            return Eventually(() => Connects(port));
         }
 
         // The status and body of an HTTP request to this machine.

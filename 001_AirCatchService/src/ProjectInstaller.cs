@@ -16,8 +16,17 @@ namespace AirCatchService
 
         private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
         {
-            
-
+            try
+            {
+                using (ServiceController serviceController = new ServiceController(serviceInstaller1.ServiceName))
+                {
+                    serviceController.Start();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                AirCatch.SupportFunctions.ErrorLog("ProjectInstaller:AfterInstall : " + ex.Message);
+            }
         }
     }
 }

@@ -82,8 +82,9 @@ namespace AirCatchService
             {
                 if (File.Exists(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration.gif.dnc")))
                 {
-                    // File.Move throws if Configuration.gif already exists, and that ends the
-                    // whole startup thread through the catch below.
+                    // A new Configuration.gif.dnc, as shipped with an update, replaces the
+                    // Configuration.gif already there.
+                    File.Delete(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration.gif"));
                     File.Move(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration.gif.dnc"), Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Configuration.gif"));
                 }
 
