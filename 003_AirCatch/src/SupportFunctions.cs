@@ -14,7 +14,7 @@ namespace AirCatch
         private const int TrialDays = 30;
         internal const string CardDAVFolderName = "CardDAV";
 
-        public string BaseDirectory;
+        private readonly string BaseDirectory;
         public int MailPort = 25;
         public int POP3Port = 110;
         public string POP3UserName = "";
@@ -27,7 +27,7 @@ namespace AirCatch
         public string CardDAVPassword = "";
         public string DataFolder;
         public int KeepMails = 30;
-        public string AuthenticationCode = "";
+        private string AuthenticationCode = "";
         public List<Folder> UserFolders = new List<Folder>();
 
         public string IncomingMailFolder => Path.Combine(DataFolder, "IncomingMail");
