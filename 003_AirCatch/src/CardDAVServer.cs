@@ -99,7 +99,8 @@ namespace AirCatch
 
         private string BookEntry()
         {
-            string ctag = Cards().Count() + "-" + Cards().Select(c => c.LastWriteTimeUtc.Ticks).DefaultIfEmpty().Max().ToString("x");
+            FileInfo[] cards = Cards().ToArray();
+            string ctag = cards.Length + "-" + cards.Select(c => c.LastWriteTimeUtc.Ticks).DefaultIfEmpty().Max().ToString("x");
             return Entry(BookPath, "<d:resourcetype><d:collection/><card:addressbook/></d:resourcetype><d:displayname>AirCatch</d:displayname><cs:getctag>" + ctag + "</cs:getctag>");
         }
 
