@@ -71,7 +71,8 @@ namespace Tests
             Assert.Contains(log, l => l.Contains(id) && l.Contains("alice@tablet.local") && l.Contains("Quote"));
             Assert.Equal(2, log.Count(l => l.Contains(id + " File: ")));
 
-            Send("carol@tablet.local", "SalesTeam@mail.local", "Other", PdfAttachment("c.pdf"));
+            // A sender whose name is only part of a permitted one is refused.
+            Send("ali@tablet.local", "SalesTeam@mail.local", "Other", PdfAttachment("c.pdf"));
             Assert.Equal(new[] { "Quote.pdf", "Quote_1.pdf" }, FilesIn("Sales Team"));
         }
 

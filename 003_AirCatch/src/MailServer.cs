@@ -150,7 +150,7 @@ namespace AirCatch
 
                     foreach (var dir in Dirs)
                     {
-                        if ((dir.Permission == "*" || dir.Permission.Contains(From, StringComparison.InvariantCultureIgnoreCase)))
+                        if ((dir.Permission == "*" || dir.Permission.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(From, StringComparer.InvariantCultureIgnoreCase)))
                         {
                             if (To.Equals(dir.Name.Split(Path.DirectorySeparatorChar).Last().StringToValidEmailAddress(), StringComparison.InvariantCultureIgnoreCase))
                             {
