@@ -106,6 +106,13 @@ namespace Tests
 
             Directory.Delete(added, true);
             Assert.True(TestHelpers.Eventually(() => !File.Exists(Path.Combine(cards, "2027.vcf"))));
+
+            // Mail to a subfolder of a renamed folder goes to its new place.
+            Directory.Move(Path.Combine(baseDir, "Sales Team", "Archive"), Path.Combine(baseDir, "Sales Team", "Old"));
+            Assert.True(TestHelpers.Eventually(() => File.Exists(Path.Combine(cards, "Old.vcf"))));
+            Send("alice@tablet.local", "2026@mail.local", "Moved", PdfAttachment("m.pdf"));
+            Assert.Equal(new[] { "Moved.pdf" }, FilesIn("Sales Team", "Old", "2026"));
+            Assert.False(Directory.Exists(Path.Combine(baseDir, "Sales Team", "Archive")));
         }
 
         [Fact]

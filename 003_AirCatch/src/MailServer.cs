@@ -11,6 +11,7 @@ namespace AirCatch
     {
         public ConcurrentBag<Folder> UserFolders;
         private ConcurrentBag<Folder> Dirs = new ConcurrentBag<Folder>();
+        private readonly object DirsLock = new object();
         public string IncomingMailFolder;
         public SupportFunctions SupportFunctions;
         private readonly SmtpServer smtpServer;
@@ -326,7 +327,8 @@ namespace AirCatch
                                 parentdir = parentdir.Copy();
                                 parentdir.Name = e.FullPath;
                                 parentdir.Level = pathlevel + 1;
-                                Dirs.Add(parentdir);
+                                lock (DirsLock)
+                                    Dirs.Add(parentdir);
                                 CreateVCard(e.FullPath.Split(Path.DirectorySeparatorChar).Last());
                             }
                         }
@@ -366,8 +368,9 @@ namespace AirCatch
                     var dir = Dirs.FirstOrDefault(f => f.Name == e.OldFullPath);
                     if (dir != null)
                     {
+                        foreach (var sub in Dirs.Where(f => f.Name.StartsWith(e.OldFullPath + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+                            sub.Name = NewName + sub.Name.Substring(e.OldFullPath.Length);
                         dir.Name = NewName;
-                        Dirs.Add(dir);
                         DeleteVCard(e.OldFullPath.Split(Path.DirectorySeparatorChar).Last());
                         CreateVCard(e.FullPath.Split(Path.DirectorySeparatorChar).Last());
                     }
@@ -454,6 +457,8 @@ namespace AirCatch
                 var dir = Dirs.FirstOrDefault(f => f.Name == e.FullPath);
                 if (dir != null)
                 {
+                    lock (DirsLock)
+                        Dirs = new ConcurrentBag<Folder>(Dirs.Where(f => f != dir));
                     DeleteVCard(e.FullPath.Split(Path.DirectorySeparatorChar).Last());
                 }
             }
