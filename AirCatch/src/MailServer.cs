@@ -128,10 +128,9 @@ namespace AirCatch
                 string Subject = email.Subject;
                 if (Subject != "")
                 {
-                    char[] invalids = Path.GetInvalidFileNameChars();
-                    foreach (char i in invalids)
+                    foreach (char c in Path.GetInvalidFileNameChars())
                     {
-                        Subject = Subject.Replace(i, ' ');
+                        Subject = Subject.Replace(c, ' ');
                     }
                 }
 
@@ -151,7 +150,7 @@ namespace AirCatch
 
                     foreach (var dir in Dirs)
                     {
-                        if ((dir.Permission == "*" || dir.Permission.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(From, StringComparer.InvariantCultureIgnoreCase)))
+                        if (dir.Permission == "*" || dir.Permission.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(From, StringComparer.InvariantCultureIgnoreCase))
                         {
                             if (To.Equals(dir.Name.Split(Path.DirectorySeparatorChar).Last().StringToValidEmailAddress(), StringComparison.InvariantCultureIgnoreCase))
                             {
@@ -169,19 +168,19 @@ namespace AirCatch
                                     string FName = GetFileName(FolderName, Subject, email.GetAttachmentFilename(i));
                                     email.SetAttachmentFilename(i, FName);
                                     email.SaveAttachedFile(i, FolderName);
-                                    string s = Path.Combine(FolderName, FName);
+                                    string FilePath = Path.Combine(FolderName, FName);
                                     if (Path.GetExtension(FName) == "")
                                     {
-                                        string extn = FileTypes.GetExtension(s);
+                                        string extn = FileTypes.GetExtension(FilePath);
                                         if (extn != "")
                                         {
-                                            string NewName = GetFileName2(s, extn);
-                                            File.Move(s, NewName);
+                                            string NewName = GetFileNameWithExtension(FilePath, extn);
+                                            File.Move(FilePath, NewName);
                                             SupportFunctions.LogFile(ID, NewName);
                                         }
                                     }
                                     else
-                                        SupportFunctions.LogFile(ID, s);
+                                        SupportFunctions.LogFile(ID, FilePath);
                                     MessageProcessed = true;
                                 }
 
@@ -190,19 +189,19 @@ namespace AirCatch
                                     string FName = GetFileName(FolderName, Subject, email.GetRelatedFilename(i));
                                     email.SetRelatedFilename(i, FName);
                                     email.SaveRelatedItem(i, FolderName);
-                                    string s = Path.Combine(FolderName, FName);
+                                    string FilePath = Path.Combine(FolderName, FName);
                                     if (Path.GetExtension(FName) == "")
                                     {
-                                        string extn = FileTypes.GetExtension(s);
+                                        string extn = FileTypes.GetExtension(FilePath);
                                         if (extn != "")
                                         {
-                                            string NewName = GetFileName2(s, extn);
-                                            File.Move(s, NewName);
+                                            string NewName = GetFileNameWithExtension(FilePath, extn);
+                                            File.Move(FilePath, NewName);
                                             SupportFunctions.LogFile(ID, NewName);
                                         }
                                     }
                                     else
-                                        SupportFunctions.LogFile(ID, s);
+                                        SupportFunctions.LogFile(ID, FilePath);
                                     MessageProcessed = true;
                                 }
 
@@ -211,20 +210,20 @@ namespace AirCatch
                                     if (email.HasHtmlBody())
                                     {
                                         string NewName = GetFileName(FolderName, Subject, Subject + ".html");
-                                        string s = Path.Combine(FolderName, NewName);
-                                        using (var writer = new StreamWriter(s))
+                                        string FilePath = Path.Combine(FolderName, NewName);
+                                        using (var writer = new StreamWriter(FilePath))
                                             writer.WriteLine(email.GetHtmlBody());
-                                        SupportFunctions.LogFile(ID, s);
+                                        SupportFunctions.LogFile(ID, FilePath);
                                         break;
                                     }
 
                                     if (email.HasPlainTextBody())
                                     {
                                         string NewName = GetFileName(FolderName, Subject, Subject + ".txt");
-                                        string s = Path.Combine(FolderName, NewName);
-                                        using (var writer = new StreamWriter(s))
+                                        string FilePath = Path.Combine(FolderName, NewName);
+                                        using (var writer = new StreamWriter(FilePath))
                                             writer.WriteLine(email.GetPlainTextBody());
-                                        SupportFunctions.LogFile(ID, s);
+                                        SupportFunctions.LogFile(ID, FilePath);
                                         break;
                                     }
                                 }
@@ -240,26 +239,26 @@ namespace AirCatch
             }
         }
 
-        private string GetFileName2(string FullPath, string Extention)
+        private string GetFileNameWithExtension(string FullPath, string Extension)
         {
             try
             {
                 int x = 0;
-                if (File.Exists(Path.ChangeExtension(FullPath, Extention)))
+                if (File.Exists(Path.ChangeExtension(FullPath, Extension)))
                 {
                     do
                     {
                         x += 1;
-                    } while (File.Exists(Path.ChangeExtension(FullPath + "_" + x.ToString(), Extention)));
+                    } while (File.Exists(Path.ChangeExtension(FullPath + "_" + x.ToString(), Extension)));
 
-                    return Path.ChangeExtension(FullPath + "_" + x.ToString(), Extention);
+                    return Path.ChangeExtension(FullPath + "_" + x.ToString(), Extension);
                 }
 
-                return Path.ChangeExtension(FullPath, Extention);
+                return Path.ChangeExtension(FullPath, Extension);
             }
             catch (Exception ex)
             {
-                SupportFunctions.ErrorLog("MailServer:GetFileName : " + ex.Message);
+                SupportFunctions.ErrorLog("MailServer:GetFileNameWithExtension : " + ex.Message);
             }
             return FullPath;
         }
@@ -361,16 +360,14 @@ namespace AirCatch
         {
             try
             {
-                string NewName = e.FullPath;
-
                 if (Directory.Exists(e.FullPath))
                 {
                     var dir = Dirs.FirstOrDefault(f => f.Name == e.OldFullPath);
                     if (dir != null)
                     {
                         foreach (var sub in Dirs.Where(f => f.Name.StartsWith(e.OldFullPath + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
-                            sub.Name = NewName + sub.Name.Substring(e.OldFullPath.Length);
-                        dir.Name = NewName;
+                            sub.Name = e.FullPath + sub.Name.Substring(e.OldFullPath.Length);
+                        dir.Name = e.FullPath;
                         DeleteVCard(e.OldFullPath.Split(Path.DirectorySeparatorChar).Last());
                         CreateVCard(e.FullPath.Split(Path.DirectorySeparatorChar).Last());
                     }
@@ -382,7 +379,7 @@ namespace AirCatch
             }
         }
 
-        private string GetPermssion(string NewFolder)
+        private string GetPermission(string NewFolder)
         {
             string permission = "";
             try
@@ -418,27 +415,25 @@ namespace AirCatch
         {
             try
             {
-                foreach (Folder T in UserFolders)
+                foreach (Folder folder in UserFolders)
                 {
-                    Dirs.Add(T);
-                    CreateVCard(T.Name.Split(Path.DirectorySeparatorChar).Last());
+                    Dirs.Add(folder);
+                    CreateVCard(folder.Name.Split(Path.DirectorySeparatorChar).Last());
 
-                    var FolderArray = new DirectoryInfo(T.Name).GetDirectories();
-                    foreach (DirectoryInfo di in FolderArray)
+                    foreach (DirectoryInfo di in new DirectoryInfo(folder.Name).GetDirectories())
                     {
-                        var tmp = T.Copy();
-                        tmp.Name = di.FullName;
-                        tmp.Level = 2;
-                        Dirs.Add(tmp);
+                        var subfolder = folder.Copy();
+                        subfolder.Name = di.FullName;
+                        subfolder.Level = 2;
+                        Dirs.Add(subfolder);
                         CreateVCard(di.FullName.Split(Path.DirectorySeparatorChar).Last());
 
-                        var FolderArray2 = new DirectoryInfo(di.FullName).GetDirectories();
-                        foreach (DirectoryInfo di2 in FolderArray2)
+                        foreach (DirectoryInfo di2 in new DirectoryInfo(di.FullName).GetDirectories())
                         {
-                            var tmp2 = T.Copy();
-                            tmp2.Name = di2.FullName;
-                            tmp2.Level = 3;
-                            Dirs.Add(tmp2);
+                            var subsubfolder = folder.Copy();
+                            subsubfolder.Name = di2.FullName;
+                            subsubfolder.Level = 3;
+                            Dirs.Add(subsubfolder);
                             CreateVCard(di2.FullName.Split(Path.DirectorySeparatorChar).Last());
                         }
                     }
