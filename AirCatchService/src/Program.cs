@@ -1,7 +1,4 @@
 using System.ServiceProcess;
-using System.Xml.Schema;
-using System.Xml.XPath;
-using System.Net.Sockets;
 
 namespace AirCatchService
 {

@@ -139,10 +139,8 @@ namespace AirCatchService
                     CardDAVThread.Start();
                 }
 
-                TimerCallback tcb = DeleteOldMails;
-                // First cleanup 10 s after startup, then every 3 × 3,600,000 ms = 10,800,000 ms,
-                // i.e. every three hours.
-                tmDeleteOldMails = new System.Threading.Timer(tcb, supportfunctions, 10000, 3600000 * 3);
+                // First cleanup 10 s after startup, then every three hours.
+                tmDeleteOldMails = new System.Threading.Timer(DeleteOldMails, supportfunctions, 10000, 3600000 * 3);
                 DateTime dtLicense = DateTime.Now;
 
                 // POP3
@@ -207,15 +205,10 @@ namespace AirCatchService
                 // wait for the next timer tick.
                 foreach (FileInfo fi in di.GetFiles("*.*", SearchOption.AllDirectories))
                 {
-                    DateTime dtCurrent = DateTime.Now;
-                    DateTime dtMail = fi.LastWriteTime;
-                    TimeSpan ts = new TimeSpan(KeepMails, 0, 0, 0);
-                    DateTime dtMailPlusKeepMail = dtMail + ts;
-
                     // A file is deleted once last write + KeepMails days is at or before now. With
                     // KeepMails 3, a file written at 09:00 on day 1 goes on the first pass at or
                     // after 09:00 on day 4. KeepMails 0 deletes every file.
-                    if (DateTime.Compare(dtMailPlusKeepMail, dtCurrent) <= 0)
+                    if (fi.LastWriteTime.AddDays(KeepMails) <= DateTime.Now)
                     {
                         fi.Delete();
                     }
